@@ -112,7 +112,7 @@ namespace CyvaNia.CharacterLevel
             {
                 return;
             }
-            OnlinePeer[] peers = _game.GetPeers();
+            List<OnlinePeer> peers = _game.GetPeers();
             bool known = peers.FirstOrDefault(player => player.Id == sender) != null;
             if (!known)
             {

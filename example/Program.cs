@@ -16,7 +16,7 @@ if (first == 2)
     PlayerPrefs.SetString("language", args[1]);
 }
 string[] players = args.Skip(first).ToArray();
-if (players.Length == 0 || players.Any(player => player != "-" && !player.Contains('=')))
+if (players.Length == 0 || players.Where((player, index) => !player.Contains('=') && (index > 0 || player != "-")).Any())
 {
     Console.Error.WriteLine("usage: [--language NAME] HOST CLIENT...   (each player Name=level,level,...; HOST may be -)");
     return 2;
@@ -25,7 +25,7 @@ if (players.Length == 0 || players.Any(player => player != "-" && !player.Contai
 var games = new List<Game>();
 for (int index = 0; index < players.Length; index++)
 {
-    bool dedicated = players[index] == "-";
+    bool dedicated = index == 0 && players[0] == "-";
     string[] parts = dedicated ? new[] { "server", "" } : players[index].Split('=', 2);
     float[] levels = parts[1].Length == 0 ? new float[0] : parts[1].Split(',').Select(level => float.Parse(level, CultureInfo.InvariantCulture)).ToArray();
     var net = new ZNet { m_isServer = index == 0, m_isDedicated = dedicated };

@@ -42,6 +42,7 @@ namespace CharacterLevel.Tests
             var net = new ZNet { m_isServer = true };
             net.m_peers.Add(new ZNetPeer(2, "Alice"));
             net.m_peers.Add(new ZNetPeer(3, "Bob"));
+            net.m_peers.Add(new ZNetPeer(4, "Carl") { m_ready = false });
             ZRoutedRpc host = Enter(net, 1, new Player("Host", 10.5f));
             var engine = new RankingEngine();
             var api = new GameApi();

@@ -22,23 +22,24 @@ if (players.Length == 0 || players.Where((player, index) => !player.Contains('='
     return 2;
 }
 
+string[] names = players.Select(player => player.Split('=')[0]).ToArray();
 var games = new List<Game>();
 for (int index = 0; index < players.Length; index++)
 {
     bool dedicated = index == 0 && players[0] == "-";
-    string[] parts = dedicated ? new[] { "server", "" } : players[index].Split('=', 2);
-    float[] levels = parts[1].Length == 0 ? new float[0] : parts[1].Split(',').Select(level => float.Parse(level, CultureInfo.InvariantCulture)).ToArray();
+    string skills = dedicated ? "" : players[index].Substring(names[index].Length + 1);
+    float[] levels = skills.Length == 0 ? new float[0] : skills.Split(',').Select(level => float.Parse(level, CultureInfo.InvariantCulture)).ToArray();
     var net = new ZNet { m_isServer = index == 0, m_isDedicated = dedicated };
     if (index == 0)
     {
         // The host lists a ready peer for each client; the peer ids are the clients' router ids.
-        net.m_peers.AddRange(players.Skip(1).Select((client, number) => new ZNetPeer(number + 2, client.Split('=')[0])));
+        net.m_peers.AddRange(names.Skip(1).Select((name, number) => new ZNetPeer(number + 2, name)));
     }
     else
     {
-        net.m_serverPeer = new ZNetPeer(1, players[0].Split('=')[0]);
+        net.m_serverPeer = new ZNetPeer(1, names[0]);
     }
-    var game = new Game(index == 0 ? (dedicated ? "dedicated server" : "host") : "client", parts[0], net, new ZRoutedRpc(index + 1), dedicated ? null : new Player(parts[0], levels));
+    var game = new Game(index == 0 ? (dedicated ? "dedicated server" : "host") : "client", dedicated ? "server" : names[index], net, new ZRoutedRpc(index + 1), dedicated ? null : new Player(names[index], levels));
     game.MakeCurrent();
     // As the mod loader does: construct the plug-in, then Unity sends Awake.
     game.Plugin = new CharacterLevelPlugin();

@@ -112,9 +112,7 @@ namespace CyvaNia.CharacterLevel
             {
                 return;
             }
-            List<OnlinePeer> peers = _game.GetPeers();
-            bool known = peers.FirstOrDefault(player => player.Id == sender) != null;
-            if (!known)
+            if (!_game.GetPeers().Any(player => player.Id == sender))
             {
                 return;
             }

@@ -66,10 +66,10 @@ namespace CyvaNia.CharacterLevel
                 _panel = new RankingPanel(ModSettings.French);
                 Logger.LogInfo("Character Level 1.0.2 by CyvaNia active. Connected players panel, 75% transparent background. Level = sum of current integer skill levels.");
             }
-            catch (Exception x)
+            catch (Exception exception)
             {
                 enabled = false;
-                Logger.LogError("Character Level could not start: incompatible Valheim API. " + x);
+                Logger.LogError("Character Level could not start: incompatible Valheim API. " + exception);
             }
         }
 
@@ -85,9 +85,9 @@ namespace CyvaNia.CharacterLevel
                 // running while game time is paused or slowed.
                 _engine.Tick(_api, Time.realtimeSinceStartup);
             }
-            catch (Exception x)
+            catch (Exception exception)
             {
-                Report(x);
+                Report(exception);
             }
         }
 
@@ -112,9 +112,9 @@ namespace CyvaNia.CharacterLevel
                     _panel.Draw(_engine, _scale.Value, _width.Value, _top.Value, _margin.Value, _rows.Value, _backgroundOpacity.Value);
                 }
             }
-            catch (Exception x)
+            catch (Exception exception)
             {
-                Report(x);
+                Report(exception);
             }
         }
 

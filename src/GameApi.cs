@@ -191,9 +191,9 @@ namespace CyvaNia.CharacterLevel
 
         static FieldInfo RequireField(Type type, string name, Type expected)
         {
-            FieldInfo value = type.GetField(name, All);
-            if (value == null || value.FieldType != expected) throw new MissingFieldException(type.FullName, name);
-            return value;
+            FieldInfo field = type.GetField(name, All);
+            if (field == null || field.FieldType != expected) throw new MissingFieldException(type.FullName, name);
+            return field;
         }
 
         /// <summary>
@@ -201,10 +201,10 @@ namespace CyvaNia.CharacterLevel
         /// </summary>
         static MethodInfo RequireMethod(Type type, string name, Type[] parameters, Type expected = null)
         {
-            MethodInfo value = type.GetMethod(name, All, null, parameters, null);
-            if (value == null || (expected != null && value.ReturnType != expected))
+            MethodInfo method = type.GetMethod(name, All, null, parameters, null);
+            if (method == null || (expected != null && method.ReturnType != expected))
                 throw new MissingMethodException(type.FullName, name);
-            return value;
+            return method;
         }
 
         /// <summary>

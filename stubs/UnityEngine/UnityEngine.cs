@@ -217,8 +217,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            Vector2 origin = Views.Count == 0 ? new Vector2(0, 0) : Views.Peek().Value;
-            Rect screen = new Rect(position.x + origin.x, position.y + origin.y, position.width, position.height);
+            Rect screen = OnScreen(position);
             bool shown = Views.Count == 0 || (screen.y < Views.Peek().Key.y + Views.Peek().Key.height && screen.y + screen.height > Views.Peek().Key.y);
             if (Event.current != null && Event.current.type == EventType.Repaint && shown)
             {
@@ -234,8 +233,7 @@ namespace UnityEngine
         {
             scrollPosition.x = Math.Max(0, Math.Min(scrollPosition.x, viewRect.width - position.width));
             scrollPosition.y = Math.Max(0, Math.Min(scrollPosition.y, viewRect.height - position.height));
-            Vector2 origin = Views.Count == 0 ? new Vector2(0, 0) : Views.Peek().Value;
-            Rect clip = new Rect(position.x + origin.x, position.y + origin.y, position.width, position.height);
+            Rect clip = OnScreen(position);
             Views.Push(new KeyValuePair<Rect, Vector2>(clip, new Vector2(clip.x - scrollPosition.x, clip.y - scrollPosition.y)));
             return scrollPosition;
         }
@@ -243,6 +241,15 @@ namespace UnityEngine
         public static void EndScrollView()
         {
             Views.Pop();
+        }
+
+        /// <summary>
+        /// Moves a rectangle given inside the innermost open scroll view to screen coordinates.
+        /// </summary>
+        private static Rect OnScreen(Rect position)
+        {
+            Vector2 origin = Views.Count == 0 ? new Vector2(0, 0) : Views.Peek().Value;
+            return new Rect(position.x + origin.x, position.y + origin.y, position.width, position.height);
         }
     }
 }
